@@ -1,0 +1,47 @@
+using HttpMultipartParser;
+using System;
+using System.IO;
+using System.Text;
+
+namespace VelriTia.Host.Models
+{
+    public class PostedFile : BaseFile
+    {
+        private string _fileName;
+        private Stream stream;
+        public PostedFile(RequestModel requestModel) : base(requestModel)
+        {
+            var file = getFile();
+
+            if (file == null) throw new ArgumentException("İçerik [content] gönderilmedi.");
+
+            _fileName = file.FileName;
+            stream = file.Data;
+        }
+        public override string FileName => _fileName;
+
+        protected FilePart getFile()
+        {
+            var file = requestModel.GetFile("content");
+
+            if (file == null)
+            {
+                var content = requestModel.GetValue("content");
+                if (content == null)
+                    return null;
+
+                var ms = new MemoryStream(requestModel.GetValue("isContentBase64") == "true"
+                    ? Convert.FromBase64String(content)
+                    : Encoding.UTF8.GetBytes(content));
+                file = new FilePart("content", "file", ms);
+            }
+
+            return file;
+        }
+
+        public override Stream GetStream()
+        {
+            return stream;
+        }
+    }
+}
