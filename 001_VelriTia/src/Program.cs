@@ -52,7 +52,7 @@ namespace VelriTia
         [STAThread]
         static void Main(string[] args)
         {
-            Licence.SetLicence("LICENCE-KEY-PLACEHOLDER");
+            TalleZo.Licence.SetLicence("LICENCE-KEY-PLACEHOLDER");
             #region Oyunlar
             OpenReasons openReason = OpenReasons.Normal;
             if (args != null && args.Length != 0)

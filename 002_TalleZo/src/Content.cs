@@ -38,7 +38,7 @@ namespace TalleZo
             set;
         }
 
-        public byte[] GetDigest(DigestAlgorithms algorithm)
+        public byte[] GetDigest(DigestAlgorithms algorithm = DigestAlgorithms.SHA256)
         {
             var digestAlg = extensions.GetDigestAlgorithmObject(algorithm);
             if (digestAlg == null)

@@ -434,7 +434,7 @@ namespace TalleZo
             SignatureContainer sContainer = SignatureFactory.readContainer((SignatureFormat)Enum.Parse(typeof(SignatureFormat), format.ToString()), source, context);
             foreach (var baseSignature in sContainer.getSignatures())
             {
-                upgradeSignatureAndCounterSignatures(baseSignature, upgradeType);
+                upgradeSignatureAndCounterSignatures(baseSignature, (SignatureType)Enum.Parse(typeof(SignatureType), upgradeType.ToString()));
             }
 
             var result = new MemoryStream();
@@ -465,7 +465,7 @@ namespace TalleZo
             SignatureContainer sContainer = SignatureFactory.readContainer((SignatureFormat)Enum.Parse(typeof(SignatureFormat), format.ToString()), source, context);
             foreach (var baseSignature in sContainer.getSignatures())
             {
-                upgradeSignatureAndCounterSignatures(baseSignature, upgradeType);
+                upgradeSignatureAndCounterSignatures(baseSignature, (SignatureType)Enum.Parse(typeof(SignatureType), upgradeType.ToString()));
             }
             sContainer.write(target);
             // The target must be seekable. It is left at position 0 for the caller.

@@ -1,4 +1,3 @@
-using java.util;
 using tr.gov.tubitak.uekae.esya.api.asn.x509;
 using tr.gov.tubitak.uekae.esya.api.cmssignature;
 using tr.gov.tubitak.uekae.esya.api.cmssignature.attribute;

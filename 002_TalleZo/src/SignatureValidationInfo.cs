@@ -141,7 +141,7 @@ namespace TalleZo
                 // Cached after the first read; a value assigned through the setter takes
                 // precedence over the library result.
                 if (validationResultType == null)
-                    validationResultType = signatureValidationResult.getResultType();
+                    validationResultType = (ValidationResultType)signatureValidationResult.getResultType();
 
                 return validationResultType.Value;
             }
@@ -173,7 +173,7 @@ namespace TalleZo
 
             public ValidationResultType Result
             {
-                get { return detail.getResultType(); }
+                get { return (ValidationResultType)detail.getResultType(); }
             }
         }
 

@@ -1,4 +1,3 @@
-using TalleZo.Messages;
 using TalleZo.Requirements;
 using System;
 using System.Collections.Generic;

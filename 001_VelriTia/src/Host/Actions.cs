@@ -6,9 +6,6 @@ using System.Reflection;
 using HttpMultipartParser;
 using VelriTia.Host.Models;
 using TalleZo;
-using TalleZo.XadesTurkey;
-using TalleZo.XmlRemoteSignService;
-using TalleZo.XmlRemoteSignService.Enterprise;
 using RequestModelSmartSign = VelriTia.Host.Models.RequestModelSignBase;
 
 namespace VelriTia.Host

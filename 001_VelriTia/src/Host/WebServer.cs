@@ -1,5 +1,4 @@
 using HttpMultipartParser;
-using VelriTia.Host.Controllers;
 using VelriTia.Host.Models;
 using MimeKit;
 using System;

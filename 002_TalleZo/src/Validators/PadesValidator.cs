@@ -81,7 +81,7 @@ namespace TalleZo.Validators
 
         private List<string> GetSignatureNames(AcroFields acroFields)
         {
-            return acroFields.GetSignatureNames();
+            return acroFields.GetSignatureNames().ToList();
         }
 
         private PdfDictionary GetSignatureDictionary(AcroFields acroFields, string signatureName)
@@ -96,7 +96,7 @@ namespace TalleZo.Validators
 
         private byte[] GetSignatureBytes(PdfDictionary signatureDictionary)
         {
-            return signatureDictionary.GetAsString(PdfName.CONTENTS).GetOriginalBytes();
+            return signatureDictionary.GetAsString(PdfName.Contents).GetOriginalBytes();
         }
 
         private string GetSignatureDigestAlgorithm(PdfPKCS7 signaturePkcs7)
@@ -106,7 +106,7 @@ namespace TalleZo.Validators
 
         private PadesByteRangeInfo GetSignatureByteRangeInfo(PdfDictionary signatureDictionary)
         {
-            return new PadesByteRangeInfo(signatureDictionary.GetAsArray(PdfName.BYTERANGE).AsLongArray());
+            return new PadesByteRangeInfo(signatureDictionary.GetAsArray(PdfName.Byterange).AsLongArray());
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using VelriTia.Host.Controllers;
 using MimeKit;
 using System;
 using System.Collections.Generic;
@@ -119,7 +118,7 @@ namespace VelriTia.Host.Models
 
                     MimePart mimePart = new MimePart(mimieType)
                     {
-                        ContentObject = new ContentObject(new MemoryStream(content), ContentEncoding.Default),
+                        Content = new MimeContent(new MemoryStream(content), ContentEncoding.Default),
                         ContentDisposition = new ContentDisposition(ContentDisposition.Attachment),
                         ContentTransferEncoding = ContentEncoding.Base64,
                         FileName = name

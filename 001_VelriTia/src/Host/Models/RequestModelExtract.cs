@@ -1,5 +1,4 @@
 using FileTypeDetective;
-using VelriTia.Host.Controllers;
 using TalleZo;
 using System;
 using System.IO;

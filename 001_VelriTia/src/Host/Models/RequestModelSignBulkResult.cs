@@ -1,4 +1,3 @@
-using VelriTia.Host.Controllers;
 using System;
 using System.Net;
 

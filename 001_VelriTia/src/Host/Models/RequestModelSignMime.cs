@@ -5,6 +5,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace VelriTia.Host.Models
 {
@@ -96,7 +98,37 @@ namespace VelriTia.Host.Models
             #endregion
 
             #region neverused
-            public override MimePart Encrypt(System.Collections.Generic.IEnumerable<MailboxAddress> recipients, Stream content)
+            public override Task<MimePart> EncryptAsync(IEnumerable<MailboxAddress> recipients, Stream content, CancellationToken cancellationToken = default)
+            {
+                throw new NotImplementedException();
+            }
+
+            public override Task ImportAsync(Stream stream, CancellationToken cancellationToken = default)
+            {
+                throw new NotImplementedException();
+            }
+
+            public override Task<MimePart> ExportAsync(IEnumerable<MailboxAddress> mailboxes, CancellationToken cancellationToken = default)
+            {
+                throw new NotImplementedException();
+            }
+
+            public override Task<MimeEntity> DecryptAsync(Stream encryptedData, CancellationToken cancellationToken = default)
+            {
+                throw new NotImplementedException();
+            }
+
+            public override Task<DigitalSignatureCollection> VerifyAsync(Stream content, Stream signatureData, CancellationToken cancellationToken = default)
+            {
+                throw new NotImplementedException();
+            }
+
+            public override Task<MimePart> SignAsync(MailboxAddress signer, DigestAlgorithm digestAlgo, Stream content, CancellationToken cancellationToken = default)
+            {
+                return Task.FromResult(Sign(signer, digestAlgo, content, cancellationToken));
+            }
+
+            public override MimePart Encrypt(System.Collections.Generic.IEnumerable<MailboxAddress> recipients, Stream content, CancellationToken cancellationToken = default)
             {
                 throw new NotImplementedException();
             }
@@ -106,7 +138,7 @@ namespace VelriTia.Host.Models
                 throw new NotImplementedException();
             }
 
-            public override void Import(Stream stream)
+            public override void Import(Stream stream, CancellationToken cancellationToken = default)
             {
                 throw new NotImplementedException();
             }
@@ -121,12 +153,12 @@ namespace VelriTia.Host.Models
                 throw new NotImplementedException();
             }
 
-            public override MimePart Export(IEnumerable<MailboxAddress> mailboxes)
+            public override MimePart Export(IEnumerable<MailboxAddress> mailboxes, CancellationToken cancellationToken = default)
             {
                 throw new NotImplementedException();
             }
 
-            public override MimeEntity Decrypt(Stream encryptedData)
+            public override MimeEntity Decrypt(Stream encryptedData, CancellationToken cancellationToken = default)
             {
                 throw new NotImplementedException();
             }
@@ -135,11 +167,11 @@ namespace VelriTia.Host.Models
             public override string GetDigestAlgorithmName(DigestAlgorithm micalg)
             {
                 Dictionary<DigestAlgorithm, string> algNames = new Dictionary<DigestAlgorithm, string>();
-                algNames.Add(DigestAlgorithm.Sha1, "sha-1");
-                algNames.Add(DigestAlgorithm.Sha224, "sha-224");
-                algNames.Add(DigestAlgorithm.Sha256, "sha-256");
-                algNames.Add(DigestAlgorithm.Sha384, "sha-384");
-                algNames.Add(DigestAlgorithm.Sha512, "sha-512");
+                algNames.Add(MimeKit.Cryptography.DigestAlgorithm.Sha1, "sha-1");
+                algNames.Add(MimeKit.Cryptography.DigestAlgorithm.Sha224, "sha-224");
+                algNames.Add(MimeKit.Cryptography.DigestAlgorithm.Sha256, "sha-256");
+                algNames.Add(MimeKit.Cryptography.DigestAlgorithm.Sha384, "sha-384");
+                algNames.Add(MimeKit.Cryptography.DigestAlgorithm.Sha512, "sha-512");
                 string alg = null;
                 if (!algNames.TryGetValue(micalg, out alg))
                 {
@@ -148,28 +180,28 @@ namespace VelriTia.Host.Models
                 return alg;
             }
 
-            public override MimePart Sign(MailboxAddress signer, DigestAlgorithm digestAlgo, Stream content)
+            public override MimePart Sign(MailboxAddress signer, DigestAlgorithm digestAlgo, Stream content, CancellationToken cancellationToken = default)
             {
                 var signedPart = this.MimeSignPart;
                 var signature = new MimePart("application/pkcs7-signature; name=smime.p7s; smime-type=signed-data");
                 signature.Headers.Add("Content-Transfer-Encoding", "base64");
                 signature.Headers.Add("Content-Disposition", "attachment; filename=smime.p7s");
                 signature.Headers.Add("Content-Description", "S/MIME Cryptographic Signature");
-                signature.ContentObject = new ContentObject(new MemoryStream(signedPart), ContentEncoding.Default);
+                signature.Content = new MimeContent(new MemoryStream(signedPart), ContentEncoding.Default);
                 return signature;
             }
 
-            public override DigitalSignatureCollection Verify(Stream content, Stream signatureData)
+            public override DigitalSignatureCollection Verify(Stream content, Stream signatureData, CancellationToken cancellationToken = default)
             {
                 throw new NotImplementedException();
             }
 
-            public override bool CanSign(MailboxAddress signer)
+            public override bool CanSign(MailboxAddress signer, CancellationToken cancellationToken = default)
             {
                 throw new NotImplementedException();
             }
 
-            public override bool CanEncrypt(MailboxAddress mailbox)
+            public override bool CanEncrypt(MailboxAddress mailbox, CancellationToken cancellationToken = default)
             {
                 throw new NotImplementedException();
             }
@@ -190,27 +222,57 @@ namespace VelriTia.Host.Models
             #endregion
 
             #region neverused
-            public override bool CanEncrypt(MailboxAddress mailbox)
+            public override Task<MimePart> EncryptAsync(IEnumerable<MailboxAddress> recipients, Stream content, CancellationToken cancellationToken = default)
             {
                 throw new NotImplementedException();
             }
 
-            public override bool CanSign(MailboxAddress signer)
+            public override Task ImportAsync(Stream stream, CancellationToken cancellationToken = default)
             {
                 throw new NotImplementedException();
             }
 
-            public override MimeEntity Decrypt(Stream encryptedData)
+            public override Task<MimePart> ExportAsync(IEnumerable<MailboxAddress> mailboxes, CancellationToken cancellationToken = default)
             {
                 throw new NotImplementedException();
             }
 
-            public override MimePart Encrypt(IEnumerable<MailboxAddress> recipients, Stream content)
+            public override Task<MimeEntity> DecryptAsync(Stream encryptedData, CancellationToken cancellationToken = default)
             {
                 throw new NotImplementedException();
             }
 
-            public override MimePart Export(IEnumerable<MailboxAddress> mailboxes)
+            public override Task<DigitalSignatureCollection> VerifyAsync(Stream content, Stream signatureData, CancellationToken cancellationToken = default)
+            {
+                throw new NotImplementedException();
+            }
+
+            public override Task<MimePart> SignAsync(MailboxAddress signer, DigestAlgorithm digestAlgo, Stream content, CancellationToken cancellationToken = default)
+            {
+                return Task.FromResult(Sign(signer, digestAlgo, content, cancellationToken));
+            }
+
+            public override bool CanEncrypt(MailboxAddress mailbox, CancellationToken cancellationToken = default)
+            {
+                throw new NotImplementedException();
+            }
+
+            public override bool CanSign(MailboxAddress signer, CancellationToken cancellationToken = default)
+            {
+                throw new NotImplementedException();
+            }
+
+            public override MimeEntity Decrypt(Stream encryptedData, CancellationToken cancellationToken = default)
+            {
+                throw new NotImplementedException();
+            }
+
+            public override MimePart Encrypt(IEnumerable<MailboxAddress> recipients, Stream content, CancellationToken cancellationToken = default)
+            {
+                throw new NotImplementedException();
+            }
+
+            public override MimePart Export(IEnumerable<MailboxAddress> mailboxes, CancellationToken cancellationToken = default)
             {
                 throw new NotImplementedException();
             }
@@ -223,11 +285,11 @@ namespace VelriTia.Host.Models
             public override string GetDigestAlgorithmName(DigestAlgorithm micalg)
             {
                 Dictionary<DigestAlgorithm, string> algNames = new Dictionary<DigestAlgorithm, string>();
-                algNames.Add(DigestAlgorithm.Sha1, "sha-1");
-                algNames.Add(DigestAlgorithm.Sha224, "sha-224");
-                algNames.Add(DigestAlgorithm.Sha256, "sha-256");
-                algNames.Add(DigestAlgorithm.Sha384, "sha-384");
-                algNames.Add(DigestAlgorithm.Sha512, "sha-512");
+                algNames.Add(MimeKit.Cryptography.DigestAlgorithm.Sha1, "sha-1");
+                algNames.Add(MimeKit.Cryptography.DigestAlgorithm.Sha224, "sha-224");
+                algNames.Add(MimeKit.Cryptography.DigestAlgorithm.Sha256, "sha-256");
+                algNames.Add(MimeKit.Cryptography.DigestAlgorithm.Sha384, "sha-384");
+                algNames.Add(MimeKit.Cryptography.DigestAlgorithm.Sha512, "sha-512");
                 string alg = null;
                 if (!algNames.TryGetValue(micalg, out alg))
                 {
@@ -236,12 +298,12 @@ namespace VelriTia.Host.Models
                 return alg;
             }
 
-            public override void Import(Stream stream)
+            public override void Import(Stream stream, CancellationToken cancellationToken = default)
             {
                 throw new NotImplementedException();
             }
 
-            public override MimePart Sign(MailboxAddress signer, DigestAlgorithm digestAlgo, Stream content)
+            public override MimePart Sign(MailboxAddress signer, DigestAlgorithm digestAlgo, Stream content, CancellationToken cancellationToken = default)
             {
                 var unsignedMime = new BinaryReader(content).ReadBytes(Convert.ToInt32(content.Length));
                 this.UnsignedMime = unsignedMime;
@@ -253,7 +315,7 @@ namespace VelriTia.Host.Models
                 throw new NotImplementedException();
             }
 
-            public override DigitalSignatureCollection Verify(Stream content, Stream signatureData)
+            public override DigitalSignatureCollection Verify(Stream content, Stream signatureData, CancellationToken cancellationToken = default)
             {
                 throw new NotImplementedException();
             }

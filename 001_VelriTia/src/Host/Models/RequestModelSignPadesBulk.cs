@@ -221,7 +221,7 @@ namespace VelriTia.Host.Models
             var thread = new Thread(() =>
                 {
                     var logFile = Path.Combine(TempDir.FullName, operationKey + ".log");
-                    File.AppendAllLines(logFile, new string[] {
+                    System.IO.File.AppendAllLines(logFile, new string[] {
                         "",
                         "",
                         "İşlem başlatıldı.",
@@ -237,12 +237,12 @@ namespace VelriTia.Host.Models
 
                         if (!this.Override)
                         {
-                            if (File.Exists(Path.Combine(this.TargetDir.FullName, file.Name))
+                            if (System.IO.File.Exists(Path.Combine(this.TargetDir.FullName, file.Name))
                                 || ((this.Option == Options.AllCAdES || (this.Option == Options.Both && !isPdf)) 
-                                && File.Exists(Path.Combine(this.TargetDir.FullName, file.Name + ".p7s"))))
+                                && System.IO.File.Exists(Path.Combine(this.TargetDir.FullName, file.Name + ".p7s"))))
                             {
                                 progress.SkippedFileCount++;
-                                File.AppendAllLines(logFile, new string[] { $"{file.Name} zaten hedef dizinde mevcut." });
+                                System.IO.File.AppendAllLines(logFile, new string[] { $"{file.Name} zaten hedef dizinde mevcut." });
                                 continue;
                             }
                         }
@@ -251,7 +251,7 @@ namespace VelriTia.Host.Models
                         {
                             if (isPdf && (this.Option == Options.OnlyPAdES || this.Option == Options.Both))
                             {
-                                using (var stream = File.Open(file.FullName, FileMode.Open))
+                                using (var stream = System.IO.File.Open(file.FullName, FileMode.Open))
                                 {
                                     var memStream = TalleZo.PdfSigner.SignPdf(stream, this.TerminalIndex, this.CertificateSerialNumber, this.Password, false, null, 1);
 
@@ -266,12 +266,12 @@ namespace VelriTia.Host.Models
                                         }
                                     }
 
-                                    File.WriteAllBytes(Path.Combine(this.TargetDir.FullName, file.Name), memStream.ToArray());
+                                    System.IO.File.WriteAllBytes(Path.Combine(this.TargetDir.FullName, file.Name), memStream.ToArray());
                                 }
                             }
                             else
                             {
-                                using (var stream = File.Open(file.FullName, FileMode.Open))
+                                using (var stream = System.IO.File.Open(file.FullName, FileMode.Open))
                                 {
                                     var extension = "";
                                     var content = TalleZo.Content.ContentFromStream(stream);
@@ -299,40 +299,40 @@ namespace VelriTia.Host.Models
                                         extension = ".p7s";
                                     }
 
-                                    File.WriteAllBytes(Path.Combine(this.TargetDir.FullName, file.Name + extension), sign);
+                                    System.IO.File.WriteAllBytes(Path.Combine(this.TargetDir.FullName, file.Name + extension), sign);
                                 }
                             }
 
                             progress.SignedFileCount++;
-                            File.AppendAllLines(logFile, new string[] { $"{file.Name} imzalandı." });
+                            System.IO.File.AppendAllLines(logFile, new string[] { $"{file.Name} imzalandı." });
                         }
                         catch (TalleZo.SmartCardLoginException ex)
                         {
-                            File.AppendAllLines(logFile, new string[] { "Akıllı kartta oturum açılamadı. PIN hatalı olabilir." });
+                            System.IO.File.AppendAllLines(logFile, new string[] { "Akıllı kartta oturum açılamadı. PIN hatalı olabilir." });
                             progress.SetException(ex);
                             throw ex;
                         }
                         catch (TalleZo.TerminalNotFoundException ex)
                         {
-                            File.AppendAllLines(logFile, new string[] { $"{this.TerminalIndex} nolu terminal bulunamadı." });
+                            System.IO.File.AppendAllLines(logFile, new string[] { $"{this.TerminalIndex} nolu terminal bulunamadı." });
                             progress.SetException(ex);
                             throw ex;
                         }
                         catch (TalleZo.CertificateNotFoundException ex)
                         {
-                            File.AppendAllLines(logFile, new string[] { $"{this.CertificateSerialNumber} numaralı sertifika bulunamadı." });
+                            System.IO.File.AppendAllLines(logFile, new string[] { $"{this.CertificateSerialNumber} numaralı sertifika bulunamadı." });
                             progress.SetException(ex);
                             throw ex;
                         }
                         catch (Exception ex)
                         {
-                            File.AppendAllLines(logFile, new string[] { $"{file.Name} dosyası imzalanamadı: {ex.Message}" });
+                            System.IO.File.AppendAllLines(logFile, new string[] { $"{file.Name} dosyası imzalanamadı: {ex.Message}" });
                             progress.FailedFiles[file.Name] = ex.Message;
                             progress.FailedFileCount++;
                         }
                     }
 
-                    File.AppendAllLines(logFile, new string[] { $"İşlem tamamlandı. {DateTime.Now:dd.MM.yyyy HH:mm:ss}" });
+                    System.IO.File.AppendAllLines(logFile, new string[] { $"İşlem tamamlandı. {DateTime.Now:dd.MM.yyyy HH:mm:ss}" });
                     progress.IsCompleted = true;
                 });
             thread.Start();

@@ -68,7 +68,7 @@ namespace VelriTia.Host.Models
         public override void ApplyTo(HttpListenerContext ctx)
         {
             var jser = new System.Web.Script.Serialization.JavaScriptSerializer();
-            jser.RegisterConverters(new[] { new Models.EnumConverter() });
+            jser.RegisterConverters(new[] { new EnumConverter() });
             string txt = jser.Serialize(Data);
             txt = Regex.Replace(txt, @"\""\\/Date\((-?\d+)\)\\/\""", "\"$1\"");
 

@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using MimeKit;
+using TalleZo.Tests.Support;
+using Xunit;
+
+namespace TalleZo.Tests
+{
+    [Collection("server")]
+    public class ProgramTests
+    {
+        private readonly SigningServer server;
+        public ProgramTests(SigningServer server) { this.server = server; }
+
+        [Fact]
+        public void InspectionAnswersTheVersion()
+        {
+            var json = server.Post("", null).Json;
+            Assert.Equal(0, json["Code"]);
+            Assert.Equal("1.0.0.0", json["Version"]["text"]);
+        }
+
+        [Fact]
+        public void WindowReportsTheServerRunning()
+        {
+            Assert.True(server.Context.IsWebServerRunning);
+            Assert.Equal("İmza sunucusu çalışıyor.", ((VelriTia.MainForm)server.Context.ImzalayiciForm).ServerStatusText);
+        }
+
+        [Fact]
+        public void SubDirectoriesListsTheFoldersOfADirectory()
+        {
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+            dir.CreateSubdirectory("a");
+            dir.CreateSubdirectory("b");
+            var json = server.Post("filesystem/subdirectories", new Dictionary<string, string> { ["directory"] = dir.FullName }).Json;
+            Assert.Equal(dir.FullName, json["current"]["FullName"]);
+            Assert.Equal(new[] { "a", "b" }, ((object[])json["directories"]).Select(x => (string)((dynamic)x)["Name"]).OrderBy(x => x).ToArray());
+        }
+
+        [Fact]
+        public void FileDigestGivesTheSha256OfEachFile()
+        {
+            var one = Encoding.UTF8.GetBytes("birinci dosya");
+            var two = new byte[] { 0, 1, 2, 255 };
+            var json = server.Post("getfiledigest", null, new Dictionary<string, byte[]> { ["f1|one.txt"] = one, ["f2|two.bin"] = two }).Json;
+            Assert.Equal(0, json["Code"]);
+            var data = (object[])json["Data"];
+            Assert.Equal(Convert.ToBase64String(SHA256.Create().ComputeHash(one)), ((dynamic)data[0])["Digest"]);
+            Assert.Equal(Convert.ToBase64String(SHA256.Create().ComputeHash(two)), ((dynamic)data[1])["Digest"]);
+            Assert.Equal("two.bin", ((dynamic)data[1])["Name"]);
+        }
+
+        [Fact]
+        public void FileDigestWithoutAFileIsRefused()
+        {
+            Assert.Equal(400, server.Post("getfiledigest", new Dictionary<string, string> { ["x"] = "y" }).Json["Code"]);
+        }
+
+        [Fact]
+        public void CreateMimeBuildsTheMessage()
+        {
+            var fields = new Dictionary<string, string>
+            {
+                ["subject"] = "Konu",
+                ["message"] = "<p>Merhaba</p>",
+                ["attachment-count"] = "1",
+                ["attachment0-contenttype"] = "text/plain",
+                ["attachment0-filename"] = "ek.txt",
+                ["attachment0-content"] = Convert.ToBase64String(Encoding.UTF8.GetBytes("ek içeriği")),
+            };
+            var response = server.Post("mime/createmime", fields, null, null, ("to", "a@example.com"), ("to", "b@example.com"));
+            var message = MimeMessage.Load(new MemoryStream(response.Body));
+            Assert.Equal("Konu", message.Subject);
+            Assert.Equal(new[] { "a@example.com", "b@example.com" }, message.To.Mailboxes.Select(x => x.Address).ToArray());
+            var attachment = message.Attachments.OfType<MimePart>().Single();
+            Assert.Equal("ek.txt", attachment.FileName);
+            using (var ms = new MemoryStream())
+            {
+                attachment.Content.DecodeTo(ms);
+                Assert.Equal("ek içeriği", Encoding.UTF8.GetString(ms.ToArray()));
+            }
+            Assert.Contains("Merhaba", message.HtmlBody);
+        }
+
+        [Fact]
+        public void CreateMimeWithoutASubjectAnswersTheError()
+        {
+            var json = server.Post("mime/createmime", new Dictionary<string, string> { ["message"] = "m" }).Json;
+            Assert.Equal(2, json["Status"]);
+            Assert.Contains("subject", (string)json["message"]);
+        }
+
+        [Fact]
+        public void ARequestFromAnotherSiteWithoutALicenceIsRefused()
+        {
+            var response = server.Post("terminals", null, referer: "https://other.example/page");
+            Assert.Equal(500, response.Status);
+            Assert.Equal(1, response.Json["Status"]);
+        }
+    }
+}
