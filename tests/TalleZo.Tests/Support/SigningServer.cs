@@ -13,12 +13,17 @@ namespace TalleZo.Tests.Support
 {
     /// <summary>
     /// Starts the program as Program.Main does behind the licence check: the signing server on 443
-    /// with the program's own routes, and the main window on its own UI thread.
+    /// with the program's own routes, and the main window on its own UI thread; and the timestamp and
+    /// mobile signature stand-ins on loopback.
     /// </summary>
     public sealed class SigningServer : IDisposable
     {
         public const string Reader1Serial = "4097";
         public const string Reader1Pin = "1234";
+        public const string TsaUrl = TimestampServer.TsaServer.DefaultPrefix;
+
+        private readonly TimestampServer.TsaServer tsa = new TimestampServer.TsaServer(TsaUrl);
+        private readonly global::MobileSignatureService.MobileSignatureServer mobile = new global::MobileSignatureService.MobileSignatureServer("http://127.0.0.1:8096/");
 
         internal VelriTia.VelriTiaApplicationContext Context { get; private set; }
         private readonly Thread uiThread;
@@ -26,6 +31,8 @@ namespace TalleZo.Tests.Support
         public SigningServer()
         {
             TestLicence.Grant();
+            tsa.Start();
+            mobile.Start();
             ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
             var ready = new ManualResetEventSlim();
             Exception failure = null;
@@ -56,6 +63,8 @@ namespace TalleZo.Tests.Support
         public void Dispose()
         {
             Context?.ws?.Stop();
+            tsa.Dispose();
+            mobile.Dispose();
         }
 
         /// <summary>Posts multipart/form-data to a route, as a page on this machine does.</summary>
