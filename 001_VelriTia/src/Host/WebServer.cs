@@ -90,7 +90,7 @@ namespace VelriTia.Host
                                         if (result == null)
                                             throw new Exception($"´{urlParts}` adresine bağlı metod sonuç dönmedi. Lütfen bu sorunu İmzalayıcı geliştiricilerine iletiniz.");
                                     }
-                                    catch (LicenceException ex)
+                                    catch (Exception ex) when (ex is LicenceException || ex is TalleZo.LicenceException)
                                     {
                                         result = new JsonResult(new { Status = 1, title = ex.GetType().Name, detail = ex.Message, message = ex.Message }, HttpStatusCode.InternalServerError, ex.Message);
                                     }
