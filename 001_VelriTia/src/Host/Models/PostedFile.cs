@@ -8,7 +8,7 @@ namespace VelriTia.Host.Models
     public class PostedFile : BaseFile
     {
         private string _fileName;
-        private Stream stream;
+        private byte[] data;
         public PostedFile(RequestModel requestModel) : base(requestModel)
         {
             var file = getFile();
@@ -16,7 +16,11 @@ namespace VelriTia.Host.Models
             if (file == null) throw new ArgumentException("İçerik [content] gönderilmedi.");
 
             _fileName = file.FileName;
-            stream = file.Data;
+            using (var ms = new MemoryStream())
+            {
+                file.Data.CopyTo(ms);
+                data = ms.ToArray();
+            }
         }
         public override string FileName => _fileName;
 
@@ -39,9 +43,10 @@ namespace VelriTia.Host.Models
             return file;
         }
 
+        /// <summary>A new stream each time: the verify routes read the content again after validation closed the first.</summary>
         public override Stream GetStream()
         {
-            return stream;
+            return new MemoryStream(data);
         }
     }
 }
