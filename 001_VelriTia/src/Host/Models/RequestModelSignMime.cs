@@ -59,7 +59,8 @@ namespace VelriTia.Host.Models
         {
             var message = this.GetMimeMessage();
             var mimeSignPart = base.GetSignedContent();
-            message.Sign(new ESContext(mimeSignPart));
+            // micalg names the digest the card signed with (Sign(ctx) alone would say sha-1).
+            message.Sign(new ESContext(mimeSignPart), this.DigestAlgorithm == TalleZo.DigestAlgorithms.SHA512 ? MimeKit.Cryptography.DigestAlgorithm.Sha512 : MimeKit.Cryptography.DigestAlgorithm.Sha256);
 
             using (var is_ = new MemoryStream())
             {             
