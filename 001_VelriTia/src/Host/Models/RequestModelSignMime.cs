@@ -68,7 +68,43 @@ namespace VelriTia.Host.Models
                     return is_.ToArray();
             }
         }  
-        private class ESContext : CryptographyContext
+        /// <summary>
+        /// MimeKit 4's asynchronous members for the two contexts below, which work synchronously.
+        /// </summary>
+        private abstract class SyncCryptographyContext : CryptographyContext
+        {
+            public override Task<MimePart> EncryptAsync(IEnumerable<MailboxAddress> recipients, Stream content, CancellationToken cancellationToken = default)
+            {
+                throw new NotImplementedException();
+            }
+
+            public override Task ImportAsync(Stream stream, CancellationToken cancellationToken = default)
+            {
+                throw new NotImplementedException();
+            }
+
+            public override Task<MimePart> ExportAsync(IEnumerable<MailboxAddress> mailboxes, CancellationToken cancellationToken = default)
+            {
+                throw new NotImplementedException();
+            }
+
+            public override Task<MimeEntity> DecryptAsync(Stream encryptedData, CancellationToken cancellationToken = default)
+            {
+                throw new NotImplementedException();
+            }
+
+            public override Task<DigitalSignatureCollection> VerifyAsync(Stream content, Stream signatureData, CancellationToken cancellationToken = default)
+            {
+                throw new NotImplementedException();
+            }
+
+            public override Task<MimePart> SignAsync(MailboxAddress signer, DigestAlgorithm digestAlgo, Stream content, CancellationToken cancellationToken = default)
+            {
+                return Task.FromResult(Sign(signer, digestAlgo, content, cancellationToken));
+            }
+        }
+
+        private class ESContext : SyncCryptographyContext
         {
             protected ESContext()
             { }
@@ -99,35 +135,6 @@ namespace VelriTia.Host.Models
             #endregion
 
             #region neverused
-            public override Task<MimePart> EncryptAsync(IEnumerable<MailboxAddress> recipients, Stream content, CancellationToken cancellationToken = default)
-            {
-                throw new NotImplementedException();
-            }
-
-            public override Task ImportAsync(Stream stream, CancellationToken cancellationToken = default)
-            {
-                throw new NotImplementedException();
-            }
-
-            public override Task<MimePart> ExportAsync(IEnumerable<MailboxAddress> mailboxes, CancellationToken cancellationToken = default)
-            {
-                throw new NotImplementedException();
-            }
-
-            public override Task<MimeEntity> DecryptAsync(Stream encryptedData, CancellationToken cancellationToken = default)
-            {
-                throw new NotImplementedException();
-            }
-
-            public override Task<DigitalSignatureCollection> VerifyAsync(Stream content, Stream signatureData, CancellationToken cancellationToken = default)
-            {
-                throw new NotImplementedException();
-            }
-
-            public override Task<MimePart> SignAsync(MailboxAddress signer, DigestAlgorithm digestAlgo, Stream content, CancellationToken cancellationToken = default)
-            {
-                return Task.FromResult(Sign(signer, digestAlgo, content, cancellationToken));
-            }
 
             public override MimePart Encrypt(System.Collections.Generic.IEnumerable<MailboxAddress> recipients, Stream content, CancellationToken cancellationToken = default)
             {
@@ -208,7 +215,7 @@ namespace VelriTia.Host.Models
             }
         }
 
-        private class DummyESContext : CryptographyContext
+        private class DummyESContext : SyncCryptographyContext
         {
             #region CryptographyContext
             public override string EncryptionProtocol => "SHA256";
@@ -223,35 +230,6 @@ namespace VelriTia.Host.Models
             #endregion
 
             #region neverused
-            public override Task<MimePart> EncryptAsync(IEnumerable<MailboxAddress> recipients, Stream content, CancellationToken cancellationToken = default)
-            {
-                throw new NotImplementedException();
-            }
-
-            public override Task ImportAsync(Stream stream, CancellationToken cancellationToken = default)
-            {
-                throw new NotImplementedException();
-            }
-
-            public override Task<MimePart> ExportAsync(IEnumerable<MailboxAddress> mailboxes, CancellationToken cancellationToken = default)
-            {
-                throw new NotImplementedException();
-            }
-
-            public override Task<MimeEntity> DecryptAsync(Stream encryptedData, CancellationToken cancellationToken = default)
-            {
-                throw new NotImplementedException();
-            }
-
-            public override Task<DigitalSignatureCollection> VerifyAsync(Stream content, Stream signatureData, CancellationToken cancellationToken = default)
-            {
-                throw new NotImplementedException();
-            }
-
-            public override Task<MimePart> SignAsync(MailboxAddress signer, DigestAlgorithm digestAlgo, Stream content, CancellationToken cancellationToken = default)
-            {
-                return Task.FromResult(Sign(signer, digestAlgo, content, cancellationToken));
-            }
 
             public override bool CanEncrypt(MailboxAddress mailbox, CancellationToken cancellationToken = default)
             {
