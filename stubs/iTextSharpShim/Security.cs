@@ -1,10 +1,14 @@
 // Shim of the iTextSharp 5 members that iTextSharp.LGPLv2.Core (the 4.1.6 port) lacks: the 5.x timestamp
-// client (ITSAClient, TSAClientBouncyCastle), what PadesValidator reads of PdfPKCS7, and PdfArray.AsLongArray.
+// client (ITSAClient, TSAClientBouncyCastle), what PadesValidator reads of PdfPKCS7, PdfStamper.MarkUsed and
+// PdfArray.AsLongArray.
 // The work is handed on to iTextSharp.LGPLv2.Core and BouncyCastle.
 using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Tsp;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
@@ -71,34 +75,38 @@ namespace iTextSharp.text.pdf.security
         }
     }
 
-    /// <summary>Hands a 5.x ITSAClient to the 4.1.6 signing code, which passes the bytes to be stamped.</summary>
-    public class TsaClientAdapter : iTextSharp.text.pdf.ITsaClient
-    {
-        private readonly ITSAClient client;
-        public TsaClientAdapter(ITSAClient client) { this.client = client; }
-        public int GetTokenSizeEstimate() => client.GetTokenSizeEstimate();
-        public byte[] GetTimeStampToken(PdfPkcs7 caller, byte[] imprint)
-        {
-            var digest = client.GetMessageDigest();
-            digest.BlockUpdate(imprint, 0, imprint.Length);
-            return client.GetTimeStampToken(DigestUtilities.DoFinal(digest));
-        }
-    }
-
     /// <summary>What PadesValidator reads of a PDF signature, over the 4.1.6 PdfPkcs7.</summary>
     public class PdfPKCS7
     {
         private readonly PdfPkcs7 pkcs7;
-        private PdfPKCS7(PdfPkcs7 pkcs7) { this.pkcs7 = pkcs7; }
+        private readonly TstInfo tstInfo;
+
+        private PdfPKCS7(PdfPkcs7 pkcs7)
+        {
+            this.pkcs7 = pkcs7;
+            // 4.1.6 keeps the encapsulated content of the SignedData (the TSTInfo of a timestamp token) in a
+            // private field only.
+            var content = (byte[])typeof(PdfPkcs7).GetField("_rsAdata", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(pkcs7);
+            try { tstInfo = content == null ? null : TstInfo.GetInstance(Asn1Object.FromByteArray(content)); }
+            catch (Exception) { }
+        }
 
         public static implicit operator PdfPKCS7(PdfPkcs7 pkcs7) => pkcs7 == null ? null : new PdfPKCS7(pkcs7);
 
-        public string DigestAlgorithmOid => DigestUtilities.GetObjectIdentifier(pkcs7.GetHashAlgorithm()).Id;
+        /// <summary>The digest algorithm over the signed byte ranges: a timestamp's message imprint algorithm.</summary>
+        public string DigestAlgorithmOid => IsTsp ? tstInfo.MessageImprint.HashAlgorithm.Algorithm.Id : DigestUtilities.GetObjectIdentifier(pkcs7.GetHashAlgorithm()).Id;
 
         /// <summary>True for a document timestamp (a signature that is itself an RFC 3161 token).</summary>
-        public bool IsTsp { get; internal set; }
+        public bool IsTsp => tstInfo != null;
 
         public Org.BouncyCastle.X509.X509Certificate[] Certificates => pkcs7.Certificates;
+    }
+
+    public static class PdfStamperExtensions
+    {
+        /// <summary>Marks a changed object of the read document for writing in append mode (4.1.6 keeps this internal).</summary>
+        public static void MarkUsed(this PdfStamper stamper, PdfObject obj) =>
+            typeof(PdfStamperImp).GetMethod("MarkUsed", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(PdfObject) }, null).Invoke(stamper.Writer, new object[] { obj });
     }
 
     public static class PdfArrayExtensions

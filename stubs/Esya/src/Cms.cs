@@ -78,13 +78,14 @@ namespace tr.gov.tubitak.uekae.esya.api.cmssignature.signature
 
         public BaseSignedData() { }
 
-        /// <summary>Reads an encoded SignedData; anything else ends in NotSignedDataException.</summary>
+        /// <summary>Reads an encoded SignedData (bytes after it, e.g. a PDF signature's zero padding, are left unread); anything
+        /// else ends in NotSignedDataException.</summary>
         public BaseSignedData(byte[] encoded)
         {
             SignedData signedData;
             try
             {
-                var contentInfo = BcContentInfo.GetInstance(Asn1Object.FromByteArray(encoded));
+                var contentInfo = BcContentInfo.GetInstance(new Asn1InputStream(encoded).ReadObject());
                 if (!contentInfo.ContentType.Equals(CmsObjectIdentifiers.SignedData))
                     throw new NotSignedDataException("İçerik imzalı veri değil.");
                 signedData = SignedData.GetInstance(contentInfo.Content);

@@ -162,6 +162,14 @@ namespace tr.gov.tubitak.uekae.esya.api.signature
             else
                 details.Add(check("Özet değer kontrolü", expected != null && expected.SequenceEqual(actual), "Özet değer doğru.", "Özet değer imzalı içerikle uyuşmuyor."));
 
+            // A timestamp token (e.g. a PDF document timestamp) with outside data: its message imprint must match that data.
+            var contentType = signer.signedAttribute(CmsAttributes.ContentType);
+            if (context?.Data != null && contentType != null && Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.IdCTTstInfo.Equals(contentType.AttrValues[0]))
+            {
+                var imprint = Org.BouncyCastle.Asn1.Tsp.TstInfo.GetInstance(Asn1Object.FromByteArray(signer.Owner.getContent())).MessageImprint;
+                details.Add(check("Zaman damgası özet kontrolü", imprint.GetHashedMessage().SequenceEqual(context.Data.getDigest(DigestAlg.fromOid(imprint.HashAlgorithm.Algorithm))), "Zaman damgası imzalı içerikle uyuşuyor.", "Zaman damgası imzalı içerikle uyuşmuyor."));
+            }
+
             bool signatureOk = false;
             try
             {

@@ -310,19 +310,19 @@ namespace VelriTia.Host.Models
                         {
                             System.IO.File.AppendAllLines(logFile, new string[] { "Akıllı kartta oturum açılamadı. PIN hatalı olabilir." });
                             progress.SetException(ex);
-                            throw ex;
+                            break; // a throw here would end the program: nothing catches on this thread
                         }
                         catch (TalleZo.TerminalNotFoundException ex)
                         {
                             System.IO.File.AppendAllLines(logFile, new string[] { $"{this.TerminalIndex} nolu terminal bulunamadı." });
                             progress.SetException(ex);
-                            throw ex;
+                            break;
                         }
                         catch (TalleZo.CertificateNotFoundException ex)
                         {
                             System.IO.File.AppendAllLines(logFile, new string[] { $"{this.CertificateSerialNumber} numaralı sertifika bulunamadı." });
                             progress.SetException(ex);
-                            throw ex;
+                            break;
                         }
                         catch (Exception ex)
                         {
