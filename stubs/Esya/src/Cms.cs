@@ -18,6 +18,7 @@ using tr.gov.tubitak.uekae.esya.api.cmssignature.signature;
 using tr.gov.tubitak.uekae.esya.api.common;
 using tr.gov.tubitak.uekae.esya.api.common.crypto;
 using tr.gov.tubitak.uekae.esya.api.crypto.alg;
+using tr.gov.tubitak.uekae.esya.api.crypto.util;
 using tr.gov.tubitak.uekae.esya.api.infra.mobile;
 using tr.gov.tubitak.uekae.esya.api.infra.tsclient;
 using Attribute = Org.BouncyCastle.Asn1.Cms.Attribute;
@@ -42,7 +43,7 @@ namespace tr.gov.tubitak.uekae.esya.api.cmssignature
         public SignableByteArray(byte[] data) { this.data = data ?? throw new ArgumentNullException(nameof(data)); }
         public byte[] getContentData() => data;
         public Stream getAsInputStream() => new MemoryStream(data, false);
-        public byte[] getMessageDigest(DigestAlg aDigestAlg) => aDigestAlg.digest(data);
+        public byte[] getMessageDigest(DigestAlg aDigestAlg) => DigestUtil.digest(aDigestAlg, data);
     }
 
     public class SignableFile : ISignable

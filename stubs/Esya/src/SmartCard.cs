@@ -7,8 +7,8 @@ using System.IO;
 using System.Linq;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Pkcs;
-using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Pkcs;
+using tr.gov.tubitak.uekae.esya.api.asn.pkcs8;
 using tr.gov.tubitak.uekae.esya.api.asn.x509;
 using tr.gov.tubitak.uekae.esya.api.common;
 using tr.gov.tubitak.uekae.esya.api.common.crypto;
@@ -24,7 +24,7 @@ namespace tr.gov.tubitak.uekae.esya.api.smartcard.pkcs11
         private const long Slot = 1;
         private readonly string file;
         private bool sessionOpen;
-        private AsymmetricKeyParameter privateKey;
+        private EPrivateKeyInfo privateKey;
 
         public SmartCard(string terminal)
         {
@@ -85,7 +85,7 @@ namespace tr.gov.tubitak.uekae.esya.api.smartcard.pkcs11
             {
                 throw new ESYAException("PIN hatalı.", ex);
             }
-            privateKey = store.Aliases.Cast<string>().Where(store.IsKeyEntry).Select(a => store.GetKey(a).Key).First();
+            privateKey = new EPrivateKeyInfo(store.Aliases.Cast<string>().Where(store.IsKeyEntry).Select(a => store.GetKey(a).Key).First());
         }
 
         public void logout()
@@ -110,7 +110,7 @@ namespace tr.gov.tubitak.uekae.esya.api.smartcard.pkcs11
                 throw new ESYAException("Kartta oturum açılmamış.");
             if (!getSignatureCertificates(Slot).Any(x => new ECertificate(x).Equals(certificate)))
                 throw new ESYAException("Sertifika kartta bulunamadı.");
-            return new crypto.SoftKeySigner(privateKey, signatureAlgorithm);
+            return new crypto.SoftKeySigner(privateKey.Key, signatureAlgorithm);
         }
 
         private static void checkSlot(long slot)
