@@ -133,11 +133,8 @@ namespace tr.gov.tubitak.uekae.esya.api.signature
         {
             var digest = DigestAlg.fromOid(signer.DigestAlgorithm.Algorithm);
             return SignatureAlg.fromOid(signer.SignatureAlgorithm.Algorithm)
-                ?? (digest == null ? null : SignatureAlgForRsa(digest));
+                ?? (digest == null ? null : SignatureAlg.forKey(signer.getSignerCertificate()?.Bc.GetPublicKey(), digest));
         }
-
-        private static SignatureAlg SignatureAlgForRsa(DigestAlg digest) =>
-            new[] { SignatureAlg.RSA_SHA1, SignatureAlg.RSA_SHA256, SignatureAlg.RSA_SHA384, SignatureAlg.RSA_SHA512 }.FirstOrDefault(x => x.DigestAlg == digest);
 
         /// <summary>Checks the message digest, the signature value, the timestamps and the signer's certificate.</summary>
         public SignatureValidationResult verify()
