@@ -32,6 +32,22 @@ namespace TalleZo.Tests
         }
 
         [Fact]
+        public void PreflightIsAnswered()
+        {
+            var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("https://127.0.0.1/terminals");
+            request.Host = "localsigner.example";
+            request.Method = "OPTIONS";
+            request.Headers.Add("Access-Control-Request-Method", "POST");
+            request.Timeout = 10000;
+            request.KeepAlive = false;
+            using (var response = (System.Net.HttpWebResponse)request.GetResponse())
+            {
+                Assert.Equal(204, (int)response.StatusCode);
+                Assert.Equal("*", response.Headers["Access-Control-Allow-Headers"]);
+            }
+        }
+
+        [Fact]
         public void SubDirectoriesListsTheFoldersOfADirectory()
         {
             var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));

@@ -106,6 +106,7 @@ namespace VelriTia.Host
                             }
 
                             result.ApplyTo(ctx);
+                            ctx.Response.Close();
                         }, _listener.GetContext());
                     }
                 }
