@@ -78,7 +78,7 @@ namespace TalleZo.Tests
         }
 
         [Fact]
-        public void ValidateCertificatePassesTheCardCertificateAndFailsAForgedOrExpiredOne()
+        public void ValidateCertificatePassesTheCardCertificateAndFailsAForgedExpiredOrSelfSignedOne()
         {
             var card = EasySigner.GetCertificates(0).Single(x => x.CertificateSerialNumber == SigningServer.Reader1Serial);
             Assert.True(card.ValidateCertificate().IsValidationSuccess);
@@ -87,11 +87,11 @@ namespace TalleZo.Tests
             var keys = new RsaKeyPairGenerator();
             keys.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
             var other = keys.GenerateKeyPair();
-            Certificate issued(DateTime from, DateTime to)
+            Certificate issued(DateTime from, DateTime to, string issuer = null)
             {
                 var generator = new X509V3CertificateGenerator();
                 generator.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
-                generator.SetIssuerDN(new X509Name(card.SignatureCertificate.getIssuer().stringValue()));
+                generator.SetIssuerDN(new X509Name(issuer ?? card.SignatureCertificate.getIssuer().stringValue()));
                 generator.SetSubjectDN(new X509Name("CN=Deneme"));
                 generator.SetNotBefore(from);
                 generator.SetNotAfter(to);
@@ -105,6 +105,7 @@ namespace TalleZo.Tests
             Assert.False(check(forged, "Sertifika imza kontrolü"));
             Assert.True(check(forged, "Sertifika geçerlilik süresi kontrolü"));
             Assert.False(check(issued(DateTime.UtcNow.AddDays(-30), DateTime.UtcNow.AddDays(-1)), "Sertifika geçerlilik süresi kontrolü"));
+            Assert.False(check(issued(DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(30), "CN=Deneme"), "Sertifika imza kontrolü"));
         }
     }
 }

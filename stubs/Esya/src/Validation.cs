@@ -45,8 +45,6 @@ namespace tr.gov.tubitak.uekae.esya.api.certificate.validation.constraints
 
         public static ECertificate findIssuer(ECertificate certificate)
         {
-            if (certificate.isSelfIssued())
-                return certificate;
             if (!System.IO.Directory.Exists(Directory))
                 return null;
             return System.IO.Directory.GetFiles(Directory, "*.cer").Select(x => new ECertificate(File.ReadAllBytes(x)))
