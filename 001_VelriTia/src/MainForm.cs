@@ -80,12 +80,6 @@ namespace VelriTia
             PerformLayout();
         }
 
-        /// <summary>Son gösterilen imza sunucusu durum metni.</summary>
-        public string ServerStatusText
-        {
-            get { return labelStatus.Text; }
-        }
-
         /// <summary>
         /// İmza sunucusunun çalışıp çalışmadığını etikette gösterir.
         /// </summary>

@@ -28,7 +28,7 @@ namespace TalleZo.Tests
         public void WindowReportsTheServerRunning()
         {
             Assert.True(server.Context.IsWebServerRunning);
-            Assert.Equal("İmza sunucusu çalışıyor.", ((VelriTia.MainForm)server.Context.ImzalayiciForm).ServerStatusText);
+            Assert.Contains("İmza sunucusu çalışıyor.", server.Context.ImzalayiciForm.Controls.OfType<System.Windows.Forms.Label>().Select(x => x.Text));
         }
 
         [Fact]

@@ -1,7 +1,4 @@
-using System.CodeDom.Compiler;
-using System.Diagnostics;
 using System.ServiceModel;
-using System.ServiceModel.Channels;
 using MobileOperator = tr.gov.tubitak.uekae.esya.api.infra.mobile.Operator;
 
 namespace TalleZo.MobileSignatureService
@@ -12,7 +9,6 @@ namespace TalleZo.MobileSignatureService
     /// (TURKCELL = 0, AVEA = 1, VODAFONE = 2). Certificate, attribute and identifier results are
     /// Base64 DER; getDigestAlg returns an algorithm name such as "SHA-256".
     /// </summary>
-    [GeneratedCode("System.ServiceModel", "4.0.0.0")]
     [ServiceContract(Namespace = "http://Solrafen/MobileSigner", ConfigurationName = "MobileSignatureService.MobileSignatureServiceSoap")]
     public interface MobileSignatureServiceSoap
     {
@@ -38,30 +34,9 @@ namespace TalleZo.MobileSignatureService
         string getDigestAlg(int iOperator);
     }
 
-    [GeneratedCode("System.ServiceModel", "4.0.0.0")]
-    public interface MobileSignatureServiceSoapChannel : MobileSignatureServiceSoap, IClientChannel
+    /// <summary>Client of the single endpoint for this contract in the application configuration.</summary>
+    public partial class MobileSignatureServiceSoapClient : ClientBase<MobileSignatureServiceSoap>
     {
-    }
-
-    [DebuggerStepThrough]
-    [GeneratedCode("System.ServiceModel", "4.0.0.0")]
-    public partial class MobileSignatureServiceSoapClient : ClientBase<MobileSignatureServiceSoap>, MobileSignatureServiceSoap
-    {
-        /// <summary>Uses the single client endpoint for this contract in the application configuration.</summary>
-        public MobileSignatureServiceSoapClient()
-        {
-        }
-
-        public MobileSignatureServiceSoapClient(string endpointConfigurationName)
-            : base(endpointConfigurationName)
-        {
-        }
-
-        public MobileSignatureServiceSoapClient(Binding binding, EndpointAddress remoteAddress)
-            : base(binding, remoteAddress)
-        {
-        }
-
         public void setCertificateInitials(string phoneNumber, int iOperator)
         {
             base.Channel.setCertificateInitials(phoneNumber, iOperator);
@@ -72,56 +47,31 @@ namespace TalleZo.MobileSignatureService
             return base.Channel.SignHash(hashForSign64, displayText, phoneNumber, iOperator);
         }
 
-        public string getSigningCert(int iOperator)
-        {
-            return base.Channel.getSigningCert(iOperator);
-        }
-
-        public string getSigningCertAttr(int iOperator)
-        {
-            return base.Channel.getSigningCertAttr(iOperator);
-        }
-
-        public string getSigningCertAttrv2(int iOperator)
-        {
-            return base.Channel.getSigningCertAttrv2(iOperator);
-        }
-
-        public string getSignerIdentifier(int iOperator)
-        {
-            return base.Channel.getSignerIdentifier(iOperator);
-        }
-
-        public string getDigestAlg(int iOperator)
-        {
-            return base.Channel.getDigestAlg(iOperator);
-        }
-
-        // Overloads taking the library's Operator enum; they send its integer value.
+        // The operator is sent as its integer value.
 
         public string getSigningCert(MobileOperator gsmOperator)
         {
-            return getSigningCert((int)gsmOperator);
+            return base.Channel.getSigningCert((int)gsmOperator);
         }
 
         public string getSigningCertAttr(MobileOperator gsmOperator)
         {
-            return getSigningCertAttr((int)gsmOperator);
+            return base.Channel.getSigningCertAttr((int)gsmOperator);
         }
 
         public string getSigningCertAttrv2(MobileOperator gsmOperator)
         {
-            return getSigningCertAttrv2((int)gsmOperator);
+            return base.Channel.getSigningCertAttrv2((int)gsmOperator);
         }
 
         public string getSignerIdentifier(MobileOperator gsmOperator)
         {
-            return getSignerIdentifier((int)gsmOperator);
+            return base.Channel.getSignerIdentifier((int)gsmOperator);
         }
 
         public string getDigestAlg(MobileOperator gsmOperator)
         {
-            return getDigestAlg((int)gsmOperator);
+            return base.Channel.getDigestAlg((int)gsmOperator);
         }
     }
 }

@@ -116,8 +116,6 @@ namespace tr.gov.tubitak.uekae.esya.api.cmssignature.signature
 
         internal List<ECertificate> Certificates => certificates;
 
-        internal void setContent(byte[] data) { content = data; }
-
         /// <summary>The digest of the signed content, from the ISignable given or the attached content.</summary>
         internal byte[] contentDigest(DigestAlg alg)
         {

@@ -17,9 +17,8 @@ namespace tr.gov.tubitak.uekae.esya.api.smartcard.pkcs11
 {
     public class SmartCard
     {
-        /// <summary>The folder of the software cards: ESYA_CARDS_DIR, else "cards" beside the program.</summary>
-        public static string CardsDirectory =>
-            Environment.GetEnvironmentVariable("ESYA_CARDS_DIR") ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cards");
+        /// <summary>The folder of the software cards: "cards" beside the program.</summary>
+        public static string CardsDirectory => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cards");
 
         private const long Slot = 1;
         private readonly string file;

@@ -43,7 +43,7 @@ namespace VelriTia.Host.Models
             return file;
         }
 
-        /// <summary>A new stream each time: the verify routes read the content again after validation closed the first.</summary>
+        /// <summary>Her seferinde yeni bir akış: doğrulama yolları, ilk akış kapandıktan sonra içeriği yeniden okur.</summary>
         public override Stream GetStream()
         {
             return new MemoryStream(data);

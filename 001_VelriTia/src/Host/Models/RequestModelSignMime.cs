@@ -59,7 +59,7 @@ namespace VelriTia.Host.Models
         {
             var message = this.GetMimeMessage();
             var mimeSignPart = base.GetSignedContent();
-            // micalg names the digest the card signed with (Sign(ctx) alone would say sha-1).
+            // micalg, kartın kullandığı özet algoritmasını bildirir (yalnız Sign(ctx) sha-1 derdi).
             message.Sign(new ESContext(mimeSignPart), this.DigestAlgorithm == TalleZo.DigestAlgorithms.SHA512 ? MimeKit.Cryptography.DigestAlgorithm.Sha512 : MimeKit.Cryptography.DigestAlgorithm.Sha256);
 
             using (var is_ = new MemoryStream())
@@ -69,7 +69,7 @@ namespace VelriTia.Host.Models
             }
         }  
         /// <summary>
-        /// MimeKit 4's asynchronous members for the two contexts below, which work synchronously.
+        /// Aşağıdaki iki bağlam için MimeKit 4'ün asenkron üyeleri; bağlamlar eşzamanlı çalışır.
         /// </summary>
         private abstract class SyncCryptographyContext : CryptographyContext
         {
@@ -135,7 +135,6 @@ namespace VelriTia.Host.Models
             #endregion
 
             #region neverused
-
             public override MimePart Encrypt(System.Collections.Generic.IEnumerable<MailboxAddress> recipients, Stream content, CancellationToken cancellationToken = default)
             {
                 throw new NotImplementedException();
@@ -230,7 +229,6 @@ namespace VelriTia.Host.Models
             #endregion
 
             #region neverused
-
             public override bool CanEncrypt(MailboxAddress mailbox, CancellationToken cancellationToken = default)
             {
                 throw new NotImplementedException();

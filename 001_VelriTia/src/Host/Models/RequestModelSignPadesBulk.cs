@@ -310,7 +310,7 @@ namespace VelriTia.Host.Models
                         {
                             System.IO.File.AppendAllLines(logFile, new string[] { "Akıllı kartta oturum açılamadı. PIN hatalı olabilir." });
                             progress.SetException(ex);
-                            break; // a throw here would end the program: nothing catches on this thread
+                            break; // burada throw programı sonlandırırdı: bu iş parçacığında yakalayan yok
                         }
                         catch (TalleZo.TerminalNotFoundException ex)
                         {
