@@ -43,9 +43,9 @@ namespace TimestampServer
             string p12Path = Path.Combine(Path.GetDirectoryName(typeof(TsaServer).Assembly.Location), "tsa.p12");
             if (!File.Exists(p12Path)) // e.g. shadow-copied test assemblies
                 p12Path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tsa.p12");
-            Pkcs12Store store;
+            var store = new Pkcs12StoreBuilder().Build();
             using (var fs = File.OpenRead(p12Path))
-                store = new Pkcs12StoreBuilder().Build().Also(s => s.Load(fs, "tsa".ToCharArray()));
+                store.Load(fs, "tsa".ToCharArray());
             string alias = store.Aliases.First(store.IsKeyEntry);
             AsymmetricKeyParameter key = store.GetKey(alias).Key;
             X509Certificate cert = store.GetCertificate(alias).Certificate;
@@ -144,10 +144,5 @@ namespace TimestampServer
             Console.WriteLine("RFC 3161 test TSA listening on " + server.Prefix);
             Thread.Sleep(Timeout.Infinite);
         }
-    }
-
-    internal static class Ext
-    {
-        public static T Also<T>(this T t, Action<T> a) { a(t); return t; }
     }
 }
