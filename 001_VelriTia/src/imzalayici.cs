@@ -26,7 +26,8 @@ namespace VelriTia
                 const int minSaltSize = 4;
                 const int maxSaltSize = 8;
                 saltBytes = new byte[new Random().Next(minSaltSize, maxSaltSize)];
-                new RNGCryptoServiceProvider().GetNonZeroBytes(saltBytes);
+                using (var random = new RNGCryptoServiceProvider())
+                    random.GetNonZeroBytes(saltBytes);
             }
 
             // pasolu kritpolama için metin byte'a çevrilir.
@@ -77,7 +78,9 @@ namespace VelriTia
             }
 
             // verinin hash'i hesaplanır.
-            byte[] hashBytes = hash.ComputeHash(plainTextWithSaltBytes);
+            byte[] hashBytes;
+            using (hash)
+                hashBytes = hash.ComputeHash(plainTextWithSaltBytes);
 
             // hashlenmiş verinin ardına tuz eklenir. 
             byte[] hashWithSaltBytes = new byte[hashBytes.Length + saltBytes.Length];

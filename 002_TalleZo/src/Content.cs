@@ -99,7 +99,7 @@ namespace TalleZo
             if (content == null)
                 throw new ArgumentNullException(nameof(content));
             
-            return new Content(Encoding.Default.GetBytes(content));
+            return new Content(Encoding.UTF8.GetBytes(content));
         }
 
         /// <summary>

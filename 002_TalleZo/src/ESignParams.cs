@@ -34,6 +34,7 @@ namespace TalleZo
                 throw new NullReferenceException("signerPolicy parametresinde geçilen nesnenin Policy özelliği boş.");
 
             Params[EParameters.P_CERT_VALIDATION_POLICY] = signerPolicy.Policy;
+            TimeStampServerInfo = tsSettings;
         }
 
         internal Dictionary<string, Object> Params

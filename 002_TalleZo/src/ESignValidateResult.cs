@@ -33,7 +33,7 @@ namespace TalleZo
         /// </summary>
         public ESignValidateResult(IEnumerable<ESignValidateResult> resulstForMerge)
         {
-            SignatureValidationResults = resulstForMerge.SelectMany(x => x.SignatureValidationResults);
+            SignatureValidationResults = resulstForMerge.SelectMany(x => x.SignatureValidationResults ?? Enumerable.Empty<SignatureValidationInfo>());
         }
 
 

@@ -45,7 +45,7 @@ namespace TalleZo
         public ESignValidateResult ValidateFile(string filePath)
         {
             // Opens an existing file only; a missing path throws FileNotFoundException.
-            using (Stream s = new FileStream(filePath, FileMode.Open))
+            using (Stream s = new FileStream(filePath, FileMode.Open, FileAccess.Read))
             {
                 return Validate(s);
             }

@@ -303,9 +303,7 @@ namespace TalleZo
 
             try
             {
-                // The algorithm name is composed from the enum, for example "RSA-with-SHA256", so
-                // this path assumes an RSA key.
-                BaseSigner signer = terminal.SmartCard.getSigner(certificate.SignatureCertificate, "RSA-with-" + SignAlgorithm.ToString());
+                BaseSigner signer = terminal.SmartCard.getSigner(certificate.SignatureCertificate, SignerUtil.FindSignatureAlgorithm(certificate.SignatureCertificate, SignAlgorithm));
                 signature = SignParallel(signer, certificate, signatureType, DateTime.UtcNow);
             }
             finally
@@ -327,14 +325,13 @@ namespace TalleZo
             try
             {
                 BaseSignedData content = new BaseSignedData(SignableContent.getContentData());
-                BaseSigner signer = terminal.SmartCard.getSigner(certificate.SignatureCertificate, "RSA-with-" + SignAlgorithm.ToString());
+                BaseSigner signer = terminal.SmartCard.getSigner(certificate.SignatureCertificate, SignerUtil.FindSignatureAlgorithm(certificate.SignatureCertificate, SignAlgorithm));
                 List<IAttribute> attributes = new List<IAttribute>
                 {
                     new SigningTimeAttr(DateTime.UtcNow)
                 };
-                // The counter signature goes onto the last signer only. It carries
-                // DefaultAttributes, whose signing time was set when this ESigner was constructed.
-                content.getAllSigners().LastOrDefault().addCounterSigner(GetESignatureTypeObject(signatureType), certificate.SignatureCertificate, signer, SignAttributes.DefaultAttributes, SignatureParameteres.Params);
+                // The counter signature goes onto the last signer only, with the signing time of this call.
+                content.getAllSigners().LastOrDefault().addCounterSigner(GetESignatureTypeObject(signatureType), certificate.SignatureCertificate, signer, attributes, SignatureParameteres.Params);
                 signature = content.getEncoded();
             }
             catch (tr.gov.tubitak.uekae.esya.api.cmssignature.NotSignedDataException ex)

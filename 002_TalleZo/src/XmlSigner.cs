@@ -399,7 +399,8 @@ namespace TalleZo
         /// <summary>
         /// Adds a countersignature to an existing signature found through signatureReferenceTag.
         /// The card session is opened before any parsing, so a wrong PIN fails before the document
-        /// is touched.
+        /// is touched. If upgrade is true, the countersignature is also timestamped to type T
+        /// using tsConfig.
         /// </summary>
         public System.Xml.XmlDocument SignSerial(System.Xml.XmlDocument document, long terminalIndex, string certificateSerial, string password, string signatureReferenceTag = "oa:Signature", bool upgrade = false, TimestampConfig tsConfig = null)
         {
@@ -411,7 +412,7 @@ namespace TalleZo
             Prepeare(terminalIndex, certificateSerial, password, out terminal, out certificate);
 
 
-            Context context = createContext();
+            Context context = createContext(tsConfig);
 
             System.Xml.XmlNodeList signatureNodes = document.GetElementsByTagName(signatureReferenceTag);
             if (signatureNodes == null || signatureNodes.Count != 1)
@@ -501,6 +502,8 @@ namespace TalleZo
 
             BaseSigner signer = terminal.SmartCard.getSigner(certificate.SignatureCertificate, SignerUtil.FindSignatureAlgorithm(certificate.SignatureCertificate, DigestAlgorithms.SHA256));
             counterSign.sign(signer);
+            if (upgrade)
+                counterSign.upgrade(SignatureType.T);
 
             return signature.Element.OwnerDocument;
         }
@@ -714,6 +717,8 @@ namespace TalleZo
             XMLSignature counterSign = signature.createCounterSignature();
 
             counterSign.addKeyInfo(certificate.SignatureCertificate);
+            if (canonicalizationMethod != null)
+                counterSign.SignedInfo.CanonicalizationMethod = canonicalizationMethod;
 
             BaseSigner signer = terminal.SmartCard.getSigner(certificate.SignatureCertificate, SignerUtil.FindSignatureAlgorithm(certificate.SignatureCertificate, DigestAlgorithms.SHA256));
             counterSign.sign(signer);

@@ -53,6 +53,12 @@ namespace TalleZo.Tests
             var signature = Post("cades/sign", Data, "includeContent", "true");
             Assert.Equal(1, Verified(Post("cades/signserial", signature))[0].GetCounterSignatures().Count);
             Verified(Post("cades/signparallel", signature), null, 2);
+
+            var signer = new ESigner(new Content(signature), new ESignParams(new SignerPolicy()), DigestAlgorithms.SHA256);
+            System.Threading.Thread.Sleep(2000);
+            var before = DateTime.UtcNow.AddSeconds(-1);
+            var counter = Verified(signer.SignSerial(SigningServer.Reader1Pin, 0, SigningServer.Reader1Serial, ESignatureTypes.TYPE_BES))[0].GetCounterSignatures().GetSigners().Cast<SignerInformation>().Single();
+            Assert.True(Org.BouncyCastle.Asn1.Cms.Time.GetInstance(counter.SignedAttributes[Org.BouncyCastle.Asn1.Cms.CmsAttributes.SigningTime].AttrValues[0]).ToDateTime() >= before);
         }
 
         [Fact]

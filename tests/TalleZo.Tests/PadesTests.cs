@@ -75,6 +75,7 @@ namespace TalleZo.Tests
             var result = Validate(pdf);
             Assert.True(result.IsValid);
             Assert.Equal(2, result.SignatureValidationResults.Count());
+            Assert.Equal(2, Fields(Sign("pades/sign", SigningServer.Card("signatureType", "T", "timestampUrl", SigningServer.TsaUrl))).GetSignatureNames().Count);
 
             // A change that only the timestamp covers (its field's name) is caught by the timestamp alone.
             var changed = Latin1.GetBytes(Latin1.GetString(pdf).Replace("/T(Signature2)", "/T(Signature9)"));

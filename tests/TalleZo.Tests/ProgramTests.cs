@@ -22,6 +22,13 @@ namespace TalleZo.Tests
             var json = server.Post("", null).Json;
             Assert.Equal(0, json["Code"]);
             Assert.Equal("1.0.0.0", json["Version"]["text"]);
+            Assert.Equal(0, server.Post("?dil=tr", null).Json["Code"]);
+        }
+
+        [Fact]
+        public void ASecondServerOnTheSamePortFailsToStart()
+        {
+            Assert.ThrowsAny<System.Net.HttpListenerException>(() => new VelriTia.Host.WebServer(443, new[] { new VelriTia.Host.Route("", r => null) }));
         }
 
         [Fact]
@@ -31,20 +38,47 @@ namespace TalleZo.Tests
             Assert.Contains("İmza sunucusu çalışıyor.", server.Context.ImzalayiciForm.Controls.OfType<System.Windows.Forms.Label>().Select(x => x.Text));
         }
 
-        [Fact]
-        public void PreflightIsAnswered()
+        private static System.Net.HttpWebResponse Send(string method, string origin)
         {
             var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("https://127.0.0.1/terminals");
             request.Host = "localsigner.example";
-            request.Method = "OPTIONS";
+            request.Method = method;
             request.Headers.Add("Access-Control-Request-Method", "POST");
+            request.Headers.Add("Origin", origin);
             request.Timeout = 10000;
             request.KeepAlive = false;
-            using (var response = (System.Net.HttpWebResponse)request.GetResponse())
+            if (method == "POST")
+                request.ContentLength = 0;
+            try
+            {
+                return (System.Net.HttpWebResponse)request.GetResponse();
+            }
+            catch (System.Net.WebException ex) when (ex.Response != null)
+            {
+                return (System.Net.HttpWebResponse)ex.Response;
+            }
+        }
+
+        [Fact]
+        public void PreflightIsAnswered()
+        {
+            using (var response = Send("OPTIONS", "http://localhost:8080"))
             {
                 Assert.Equal(204, (int)response.StatusCode);
                 Assert.Equal("*", response.Headers["Access-Control-Allow-Headers"]);
+                Assert.Equal("http://localhost:8080", response.Headers["Access-Control-Allow-Origin"]);
             }
+        }
+
+        [Fact]
+        public void AnotherSiteWithoutAReferrerIsNeitherServedNorAllowedToRead()
+        {
+            foreach (var method in new[] { "OPTIONS", "POST" })
+                using (var response = Send(method, "https://other.example"))
+                {
+                    Assert.Equal(403, (int)response.StatusCode);
+                    Assert.Null(response.Headers["Access-Control-Allow-Origin"]);
+                }
         }
 
         [Fact]
@@ -89,9 +123,10 @@ namespace TalleZo.Tests
                 ["attachment0-filename"] = "ek.txt",
                 ["attachment0-content"] = Convert.ToBase64String(Encoding.UTF8.GetBytes("ek içeriği")),
             };
-            var response = server.Post("mime/createmime", fields, null, null, ("to", "a@example.com"), ("to", "b@example.com"));
+            var response = server.Post("mime/createmime", fields, null, null, ("to", "a@example.com"), ("to", "b@example.com"), ("headers", "X-Saat:12:30"));
             var message = MimeMessage.Load(new MemoryStream(response.Body));
             Assert.Equal("Konu", message.Subject);
+            Assert.Equal("12:30", message.Headers["X-Saat"]);
             Assert.Equal(new[] { "a@example.com", "b@example.com" }, message.To.Mailboxes.Select(x => x.Address).ToArray());
             var attachment = message.Attachments.OfType<MimePart>().Single();
             Assert.Equal("ek.txt", attachment.FileName);

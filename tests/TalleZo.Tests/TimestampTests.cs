@@ -47,6 +47,15 @@ namespace TalleZo.Tests
         }
 
         [Fact]
+        public void TimestampSettingsGivenToTheParametersTimestampTheSignature()
+        {
+            var settings = new ESignParams.TimestampSettings { HostUrl = SigningServer.TsaUrl, DigestAlgorithm = DigestAlgorithms.SHA256 };
+            var parameters = new ESignParams(new SignerPolicy(null), settings) { ValidateCertificateBeforeSigning = false };
+            SignatureTimestamp(new ESigner(new Content(Encoding.UTF8.GetBytes("ayarlı")), parameters, DigestAlgorithms.SHA256)
+                .Sign(SigningServer.Reader1Pin, 0, SigningServer.Reader1Serial, true, ESignatureTypes.T));
+        }
+
+        [Fact]
         public void EsignerUpgradeAddsATimestampAndRefusesAnExistingFile()
         {
             var bes = Sign(server, "TYPE_BES", Encoding.UTF8.GetBytes("yükseltilecek"));

@@ -118,6 +118,12 @@ namespace TalleZo.Tests
             Assert.Equal("CounterSignature", signatures[1].ParentNode.LocalName);
             Assert.Contains(signatures[1].GetElementsByTagName("Reference", Ds).Cast<XmlElement>(),
                 x => x.GetAttribute("Type") == "http://uri.etsi.org/01903#CountersignedSignature");
+
+            var timestamps = new TimestampConfig(SigningServer.TsaUrl, "0", "", DigestAlg.SHA256);
+            var upgraded = new XmlSigner().SignSerial(Load(signed), 0, SigningServer.Reader1Serial, SigningServer.Reader1Pin, "oa:Signature", true, timestamps);
+            var counter = Signatures(Load(Encoding.UTF8.GetBytes(upgraded.OuterXml)))[1];
+            Check(counter);
+            Assert.Equal(1, Timestamps(counter));
         }
 
         [Fact]

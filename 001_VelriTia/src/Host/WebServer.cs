@@ -40,6 +40,7 @@ namespace VelriTia.Host
                     throw new HttpListenerException(ex.ErrorCode, string.Format(
                         "İmzalayıcı uygulamasının çalışacağı {0} portu başka bir uygulama tarafından kullanılıyor. " +
                         "Diğer uygulamayı kapatıp tekrar deneyiniz.", port));
+                throw;
             }
         }
 
@@ -56,14 +57,14 @@ namespace VelriTia.Host
                         {
                             var ctx = c as HttpListenerContext;
                             var urlParts = ctx.Request.RawUrl.Trim('/');
-                            var index = urlParts.IndexOf('?') - 1;
+                            var index = urlParts.IndexOf('?');
                             if (index < 0) index = urlParts.Length;
                             var path = urlParts.Substring(0, index);
 
                             var route = _routes.Where(x => x.Path == path).FirstOrDefault();
                             Result result = null;
 
-                            if (!ctx.Request.IsLocal)
+                            if (!ctx.Request.IsLocal || !IsAllowedOrigin(ctx.Request))
                             {
                                 result = new JsonResult(new { Status = 403, msg = "Sadece yerel erişim sağlanabilir.." }, HttpStatusCode.Forbidden, "Yetki yok.");
                             }
@@ -121,5 +122,19 @@ namespace VelriTia.Host
         }
 
         public bool IsRunning => _listener.IsListening;
+
+        /// <summary>
+        /// Origin başlığı olmayan, localhost'tan gelen ya da lisansın denetlendiği Referer ile aynı alan adından gelen istek.
+        /// </summary>
+        internal static bool IsAllowedOrigin(HttpListenerRequest req)
+        {
+            var origin = req.Headers["Origin"];
+            if (origin == null)
+                return true;
+            if (!Uri.TryCreate(origin, UriKind.Absolute, out Uri uri))
+                return false;
+            var host = uri.Host.ToLower();
+            return host == "localhost" || host == req.UrlReferrer?.Host?.ToLower();
+        }
     }
 }

@@ -48,8 +48,7 @@ namespace VelriTia.Host.Models
                     return DateTimeOffset.Now;
 
                 var d = DateTimeOffset.Now;
-                DateTimeOffset.TryParse(GetValue("date"), out d);
-                return d;
+                return DateTimeOffset.TryParse(GetValue("date"), out d) ? d : DateTimeOffset.Now;
             }
         }
 
@@ -64,8 +63,7 @@ namespace VelriTia.Host.Models
                 if (string.IsNullOrWhiteSpace(str)) return null;
 
                 MessageImportance val = MessageImportance.Normal;
-                Enum.TryParse<MessageImportance>(str, out val);
-                return val;
+                return Enum.TryParse<MessageImportance>(str, out val) ? val : MessageImportance.Normal;
             }
         }
 
@@ -77,14 +75,13 @@ namespace VelriTia.Host.Models
                 if (string.IsNullOrWhiteSpace(str)) return null;
 
                 MessagePriority val = MessagePriority.Normal;
-                Enum.TryParse<MessagePriority>(str, out val);
-                return val;
+                return Enum.TryParse<MessagePriority>(str, out val) ? val : MessagePriority.Normal;
             }
         }
 
         public IEnumerable<Header> Headers => GetValues("headers")?.Select(x =>
         {
-            var kv = x.Split(':');
+            var kv = x.Split(new[] { ':' }, 2);
             if (kv.Length < 2) throw new ArgumentException("Invalid header.");
             return new Header(kv[0], kv[1]);
         });

@@ -56,14 +56,14 @@ namespace VelriTia.Host.Models
             }
 
             byte[] content = null, sign = null;
-            using (var ms = new System.IO.MemoryStream())
-            {
-                File.GetStream().CopyTo(ms);
-                content = ms.ToArray();
-            }
-
             try
             {
+                using (var ms = new System.IO.MemoryStream())
+                {
+                    File.GetStream().CopyTo(ms);
+                    content = ms.ToArray();
+                }
+
                 sign = terminal.SmartCard.getSigner(
                         certificate.SignatureCertificate, SignerUtil.FindSignatureAlgorithm(certificate.SignatureCertificate, DigestAlgorithms.SHA256)
                     ).sign(content);

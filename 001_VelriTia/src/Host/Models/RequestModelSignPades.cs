@@ -91,7 +91,7 @@ namespace VelriTia.Host.Models
             var location = this.Location;
             var ms = PdfSigner.SignPdf(contentStream, this.TerminalIndex, this.CertificateSerialNumber, this.Password, this.AddESignedText, location, this.Page);
 
-            if(this.SignatureType == ESignatureTypes.CadesC || this.SignatureType == ESignatureTypes.CadesC || this.SignatureType == ESignatureTypes.CadesA)
+            if(this.SignatureType == ESignatureTypes.T || this.SignatureType == ESignatureTypes.CadesC || this.SignatureType == ESignatureTypes.CadesA)
             {
                 var client = new TSAClientBouncyCastle(this.TimestampUrl, null, null, 4096, "SHA256");
                 ms = PdfSigner.AddTimestamp(ms, client);

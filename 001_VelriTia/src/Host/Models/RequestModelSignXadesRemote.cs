@@ -75,9 +75,11 @@ namespace VelriTia.Host.Models
             try
             {
                 client.SignData(certBytes, FileId);
+                client.Close();
             }
             catch (Exception ex)
             {
+                try { client.Abort(); } catch { }
                 throw new Exception("client.SignData() başarısız: " + ex.Message);
             }
         }
@@ -115,9 +117,9 @@ namespace VelriTia.Host.Models
                 terminal.SmartCard.closeSession();
                 throw new SmartCardLoginException(string.Format("SmartCard oturum açma başarısız! {0}", excep?.Message));
             }
-            var signer = terminal.SmartCard.getSigner(this.Certificate.SignatureCertificate, "RSA-with-" + DigestAlgorithms.SHA256.ToString());
             try
             {
+                var signer = terminal.SmartCard.getSigner(this.Certificate.SignatureCertificate, "RSA-with-" + DigestAlgorithms.SHA256.ToString());
                 byte[] imzaSonuc = signer.sign(aData);
 
                 terminal.SmartCard.logout();
@@ -125,9 +127,11 @@ namespace VelriTia.Host.Models
 
                 return imzaSonuc; //imzalanan veri
             }
-            catch (Exception excep)
+            catch (Exception)
             {
-                throw excep;
+                terminal.SmartCard.logout();
+                terminal.SmartCard.closeSession();
+                throw;
             }
         }
     }

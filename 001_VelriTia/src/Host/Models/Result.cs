@@ -16,7 +16,8 @@ namespace VelriTia.Host.Models
         public virtual void ApplyTo(HttpListenerContext ctx)
         {
             ctx.Response.StatusCode = Convert.ToInt32(StatusCode);
-            ctx.Response.AddHeader("Access-Control-Allow-Origin", ctx.Request.Headers["Origin"] ?? "*");
+            if (WebServer.IsAllowedOrigin(ctx.Request))
+                ctx.Response.AddHeader("Access-Control-Allow-Origin", ctx.Request.Headers["Origin"] ?? "*");
             ctx.Response.AddHeader("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
         }
     }

@@ -41,6 +41,7 @@ namespace ElveVio.Models.FingerPrintCalculator
 
             _mobileSigner = new MobileSigner(this.calculatorBase, phoneNumberAndOperator, _signerCert, string.Empty, SignatureAlg.RSA_SHA256.getName(), null);                    
 
+            _params = params_;
             _isP4 = isP4;
             _signingTime = signDateTime;
         }
