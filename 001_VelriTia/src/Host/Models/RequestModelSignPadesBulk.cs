@@ -251,7 +251,7 @@ namespace VelriTia.Host.Models
                         {
                             if (isPdf && (this.Option == Options.OnlyPAdES || this.Option == Options.Both))
                             {
-                                using (var stream = System.IO.File.Open(file.FullName, FileMode.Open))
+                                using (var stream = System.IO.File.Open(file.FullName, FileMode.Open, FileAccess.Read))
                                 {
                                     var memStream = TalleZo.PdfSigner.SignPdf(stream, this.TerminalIndex, this.CertificateSerialNumber, this.Password, false, null, 1);
 
@@ -271,7 +271,7 @@ namespace VelriTia.Host.Models
                             }
                             else
                             {
-                                using (var stream = System.IO.File.Open(file.FullName, FileMode.Open))
+                                using (var stream = System.IO.File.Open(file.FullName, FileMode.Open, FileAccess.Read))
                                 {
                                     var extension = "";
                                     var content = TalleZo.Content.ContentFromStream(stream);
